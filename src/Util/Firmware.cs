@@ -1,0 +1,52 @@
+using System.IO;
+using Selnenia.Device.Common;
+
+namespace Selnenia.Device.Util {
+    /// <summary>
+    /// Holds a whole firmware image in memory. The image starts with its FirmwareMetadata block.
+    /// </summary>
+    public class Firmware {
+
+        private byte[] data_;
+
+        private Firmware() { }
+
+        public static Firmware from_stream(Stream stream) {
+
+            var fw = new Firmware();
+            // Needs a stream whose Length can be read, and the image must fit in an int.
+            var size = (int)stream.Length;
+            fw.data_ = new byte[size];
+            stream.Read(fw.data_, 0, size);
+
+            return fw;
+        }
+
+        public void write_to(Stream stream) {
+
+            var n = data_.Length;
+
+            if (data_ == null || n == 0) {
+                return;
+            }
+
+            stream.Write(data_, 0, n);
+        }
+
+        public byte[] data {
+
+            get {
+                return data_;
+            }
+        }
+
+        public FirmwareMetadata metadata {
+
+            get {
+                // Parsed again on every access; throws InvalidDataException if the image does not
+                // start with metadata.
+                return FirmwareMetadata.from_bytes(data_);
+            }
+        }
+    }
+}
