@@ -34,6 +34,7 @@ namespace Selnenia.Device.Connection
         private const Int32 Expiry               = 10000;
 
         private String      device_type_;
+        private IPAddress   discover_address_;
         private Socket      socket_;
         private Timer       timer_;
         private Byte[]      discover_packet_;
@@ -43,9 +44,15 @@ namespace Selnenia.Device.Connection
         private Object                      monitor_ = new Object();
         private Dictionary<IPAddress,Int32> found_devices_ = new Dictionary<IPAddress,Int32>();
 
-        public UdpDeviceFinder(String device_type)
+        public UdpDeviceFinder(String device_type) : this(device_type, IPAddress.Broadcast) { }
+
+        /// <summary>
+        /// Sends the discovery packets to discover_address instead of the broadcast address.
+        /// </summary>
+        public UdpDeviceFinder(String device_type, IPAddress discover_address)
         {
             device_type_ = device_type;
+            discover_address_ = discover_address;
 
             using (var memory = new MemoryStream())
             {
@@ -105,7 +112,7 @@ namespace Selnenia.Device.Connection
             try
             {
                 // If sending throws, the expiry sweep below is skipped for this tick as well.
-                socket_.SendTo(discover_packet_, new IPEndPoint(IPAddress.Broadcast, UdpPort));
+                socket_.SendTo(discover_packet_, new IPEndPoint(discover_address_, UdpPort));
 
                 lock (monitor_)
                 {
