@@ -190,7 +190,7 @@ namespace Selnenia.Device.Tests {
             answer(p[1]);
             new SynchronousTransaction().communicate(p[0], request(5, 21), 6);
 
-            // Selnenia.Device.config beside the assembly names the directory "logs".
+            // The shipped Selnenia.Device.config, copied beside the assembly, names the directory "logs".
             var text = string.Concat(Directory.GetFiles(Path.GetFullPath("logs")).Select(file => {
                 using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) {
                     return reader.ReadToEnd();
