@@ -379,7 +379,10 @@ namespace Selnenia.Device.Connection
 			switch (id)
 			{
 				case 0:    security_suite_ = new SecuritySuite_None(); break;
-				case 1:    security_suite_ = new SecuritySuite_AesSmall_Crc64(); break;
+				case 1:
+					if (crypto_key_ == null)
+						throw new MessageTransportException("Security suite could not be negotiated : the AES suite needs a crypto key.");
+					security_suite_ = new SecuritySuite_AesSmall_Crc64(); break;
 				case 2:    security_suite_ = new SecuritySuite_Crc64(); break;
 				case 0x00010001u: security_suite_ = new SecuritySuite_EcAuth_AesSmall_Crc64(); break;
 				default:
@@ -1138,7 +1141,10 @@ namespace Selnenia.Device.Connection
 					security_suite_.decryptor_iv[i] = message_buffer_[message_len_ - dblk + i];
 			}
 			var buffer = new byte[message_len];
-			var pos = stream.Read(buffer, 0, message_len);
+			var pos = 0;
+			int read;
+			while ((read = stream.Read(buffer, pos, message_len - pos)) > 0)
+				pos += read;
 
 			if (security_suite_.checksum != null)
 			{

@@ -111,8 +111,9 @@ namespace Selnenia.Device.Connection
         {
             try
             {
-                // If sending throws, the expiry sweep below is skipped for this tick as well.
-                socket_.SendTo(discover_packet_, new IPEndPoint(discover_address_, UdpPort));
+                // A failed send still lets the expiry sweep below run.
+                try { socket_.SendTo(discover_packet_, new IPEndPoint(discover_address_, UdpPort)); }
+                catch (SocketException) { }
 
                 lock (monitor_)
                 {
@@ -151,10 +152,15 @@ namespace Selnenia.Device.Connection
         {
             try
             {
-                // Any exception, including ObjectDisposedException after Dispose closes the
-                // socket, ends the receive loop, because begin_receive is not called again.
-                Int32 len = socket_.EndReceiveFrom(ar, ref remote_endpoint_);
-                parse_packet(len);
+                // A socket error, such as a datagram larger than the buffer, drops that datagram
+                // only. Any other exception, including ObjectDisposedException after Dispose
+                // closes the socket, ends the receive loop, because begin_receive is not called again.
+                try
+                {
+                    Int32 len = socket_.EndReceiveFrom(ar, ref remote_endpoint_);
+                    parse_packet(len);
+                }
+                catch (SocketException) { }
                 begin_receive();
             }
             catch { }

@@ -27,13 +27,15 @@ namespace Selnenia.Device.Port
         {
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Connect blocks until the TCP handshake completes or fails.
-            socket.Connect(host, PortNumber);
+            try { socket.Connect(host, PortNumber); }
+            catch { socket.Close(); throw; }
             return socket;
         }
         private static Socket connect(IPAddress host)
         {
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(host, PortNumber);
+            try { socket.Connect(host, PortNumber); }
+            catch { socket.Close(); throw; }
             return socket;
         }
         public NetworkCommunicationPort(String host)    : this(connect(host)) { }
@@ -72,11 +74,11 @@ namespace Selnenia.Device.Port
         }
 
         /// <summary>
-        /// Dispose only drops the reference without closing the socket; call Close first to release
-        /// the connection.
+        /// Closes the socket and drops the reference.
         /// </summary>
         public void Dispose()
         {
+            if (socket_ != null) socket_.Close();
             socket_ = null;
         }
     }

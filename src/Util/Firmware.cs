@@ -17,7 +17,14 @@ namespace Selnenia.Device.Util {
             // Needs a stream whose Length can be read, and the image must fit in an int.
             var size = (int)stream.Length;
             fw.data_ = new byte[size];
-            stream.Read(fw.data_, 0, size);
+            var pos = 0;
+            while (pos < size) {
+                var read = stream.Read(fw.data_, pos, size - pos);
+                if (read == 0) {
+                    throw new EndOfStreamException();
+                }
+                pos += read;
+            }
 
             return fw;
         }

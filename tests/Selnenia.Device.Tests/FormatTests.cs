@@ -18,6 +18,19 @@ namespace Selnenia.Device.Tests {
             return metadata;
         }
 
+        /// <summary>
+        /// Gives at most seven bytes a read, as a network or compressed stream may.
+        /// </summary>
+        private class TrickleStream : MemoryStream {
+
+            public TrickleStream(byte[] data) : base(data) { }
+
+            public override int Read(byte[] buffer, int offset, int count) {
+
+                return base.Read(buffer, offset, System.Math.Min(count, 7));
+            }
+        }
+
         private static void assert_sections(FirmwareMetadata metadata) {
 
             byte[] data;
@@ -40,6 +53,7 @@ namespace Selnenia.Device.Tests {
             Assert.Equal(bytes.Length, stream.Position);
 
             assert_sections(Firmware.from_stream(new MemoryStream(image)).metadata);
+            Assert.Equal(image, Firmware.from_stream(new TrickleStream(image)).data);
         }
 
         [Fact]

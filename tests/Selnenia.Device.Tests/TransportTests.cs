@@ -132,19 +132,31 @@ namespace Selnenia.Device.Tests {
             var errors = negotiate(p[0], p[1]);
             Assert.IsType<MessageTransportException>(errors[0]);
             Assert.IsType<MessageTransportException>(errors[1]);
+
+            // The AES suite is no suite to use without a key on both ends.
+            p = pair(0x00000001u);
+            p[0].crypto_key = p[1].crypto_key = null;
+            errors = negotiate(p[0], p[1]);
+            Assert.IsType<MessageTransportException>(errors[0]);
+            Assert.IsType<MessageTransportException>(errors[1]);
         }
 
         [Fact]
-        public void different_keys_raise_on_error_on_the_receiver() {
+        public void different_keys_raise_on_error_on_the_receiver_and_disconnect_the_sender() {
 
             var p = pair(0x00000001u);
             p[1].crypto_key = key("9-2-3-4");
             Assert.Equal(new Exception[2], negotiate(p[0], p[1]));
             var error = new TaskCompletionSource<Exception>();
             p[1].on_error += (transport, e) => error.TrySetResult(e);
+            var disconnected = new TaskCompletionSource<SecureTransport>();
+            p[0].on_disconnect += transport => disconnected.TrySetResult(transport);
             p[1].start();
+            p[0].start();
             p[0].create_transaction().send(request(5, 21));
             Assert.NotNull(Waits.result(error.Task));
+            // The receiver's error disposes its port, which closes the connection.
+            Assert.Same(p[0], Waits.result(disconnected.Task));
         }
 
         [Fact]
