@@ -256,9 +256,9 @@ namespace Selnenia.Device.Connection
 		/// <summary>
 		/// Ciphers
 		/// </summary>
-		public static readonly uint[] CipherList_SecureOnly = new uint[] { 0x00010001, 0x00000001 };
-		public static readonly uint[] CipherList_All = new uint[] { 0x00010001, 0x00000001, 0x00000002, 0x00000000 };
-		public static readonly uint[] CipherList_PlainText = new uint[] { 0x00000000 };
+		public static readonly uint[] CipherList_SecureOnly = new uint[] { EcAuth_AesSmall_Crc64, CipherSuite_AesSmall_Crc64 };
+		public static readonly uint[] CipherList_All = new uint[] { EcAuth_AesSmall_Crc64, CipherSuite_AesSmall_Crc64, CipherSuite_Crc64, CipherSuite_None };
+		public static readonly uint[] CipherList_PlainText = new uint[] { CipherSuite_None };
 
 		public int check_alive_interval
 		{
@@ -378,13 +378,13 @@ namespace Selnenia.Device.Connection
 		{
 			switch (id)
 			{
-				case 0:    security_suite_ = new SecuritySuite_None(); break;
-				case 1:
+				case CipherSuite_None: security_suite_ = new SecuritySuite_None(); break;
+				case CipherSuite_AesSmall_Crc64:
 					if (crypto_key_ == null)
 						throw new MessageTransportException("Security suite could not be negotiated : the AES suite needs a crypto key.");
 					security_suite_ = new SecuritySuite_AesSmall_Crc64(); break;
-				case 2:    security_suite_ = new SecuritySuite_Crc64(); break;
-				case 0x00010001u: security_suite_ = new SecuritySuite_EcAuth_AesSmall_Crc64(); break;
+				case CipherSuite_Crc64: security_suite_ = new SecuritySuite_Crc64(); break;
+				case EcAuth_AesSmall_Crc64: security_suite_ = new SecuritySuite_EcAuth_AesSmall_Crc64(); break;
 				default:
 					throw new MessageTransportException("Security suite could not be negotiated");
 			}
