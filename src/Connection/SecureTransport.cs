@@ -21,7 +21,7 @@ namespace Selnenia.Device.Connection
 	/// </summary>
 	public class SecureTransport : IDisposable
 	{
-		private Selnenia.Device.Port.ICommunicationPort port_;
+		private ICommunicationPort port_;
 
 		private abstract class SecuritySuite
 		{
@@ -318,7 +318,7 @@ namespace Selnenia.Device.Connection
 		byte[] crypto_key_;
 
 
-		public SecureTransport(Selnenia.Device.Port.ICommunicationPort port)
+		public SecureTransport(ICommunicationPort port)
 		{
 			this.port_ = port;
 			disposed_ = false;
@@ -328,7 +328,7 @@ namespace Selnenia.Device.Connection
 			alivecheck_timer_ = new Timer(checkalive_expired);
 		}
 
-		public SecureTransport(Selnenia.Device.Port.ICommunicationPort port, byte[] crypto_key)
+		public SecureTransport(ICommunicationPort port, byte[] crypto_key)
 			: this(port)
 		{
 			crypto_key_ = crypto_key;
@@ -344,7 +344,7 @@ namespace Selnenia.Device.Connection
 
 		public string remote_peer_type { get { return this.remote_peer_type_; } }
 
-		public Selnenia.Device.Port.ICommunicationPort port { get { return port_; } }
+		public ICommunicationPort port { get { return port_; } }
 
 		public byte[] crypto_key
 		{
@@ -852,7 +852,7 @@ namespace Selnenia.Device.Connection
 			{
 				this.message_buffer_ = new byte[4];
 				this.transfer_pos_ = 0;
-				var response = (uint)(security_suite_.auth_succeeded.Value ? AuthSuccessMagic : AuthFailMagic);
+				var response = security_suite_.auth_succeeded.Value ? AuthSuccessMagic : AuthFailMagic;
 				message_buffer_[0] = (byte)response;
 				message_buffer_[1] = (byte)(response >> 8);
 				message_buffer_[2] = (byte)(response >> 16);
@@ -1370,8 +1370,7 @@ namespace Selnenia.Device.Connection
 			{
 				transaction.send(request);
 
-				ReceiveHandler on_response = null;
-				transaction.begin_receive(on_response = ((t2, response) =>
+				transaction.begin_receive((t2, response) =>
 				{
 					t2.Dispose();
 
@@ -1390,7 +1389,7 @@ namespace Selnenia.Device.Connection
 					{
 						completion(default(T), x);
 					}
-				}));
+				});
 				transaction = null;
 			}
 			finally
