@@ -154,13 +154,13 @@ namespace Selnenia.Device.Connection
 					w1.Write(server_nonce);
 				w1.Write(Encoding.UTF8.GetBytes(this.logon_credential ?? ""));
 				w1.Flush();
-				var prooph = hash.ComputeHash(ms1.ToArray());
+				var proof = hash.ComputeHash(ms1.ToArray());
 
 				var ms2 = new MemoryStream();
 				var w2 = new BinaryWriter(ms2);
 				w2.Write(msg);
 				SerializeUtil.sm_write_utf8(w2, this.logon_name ?? "");
-				w2.Write(prooph);
+				w2.Write(proof);
 				w2.Flush();
 
 				this.client_nonce = ms2.ToArray();
@@ -190,20 +190,20 @@ namespace Selnenia.Device.Connection
 					return;
 				}
 
-				var cs = this.logon_provider.get_credentials(logon);
-				if (cs == null)
+				var credentials = this.logon_provider.get_credentials(logon);
+				if (credentials == null)
 				{
 					this.auth_succeeded = false;
 					return;
 				}
 
 				var ok = false;
-				foreach (var c in cs)
+				foreach (var credential in credentials)
 				{
 					var p = new MemoryStream();
 					var pw = new BinaryWriter(p);
 					pw.Write(server_nonce);
-					pw.Write(Encoding.UTF8.GetBytes(c));
+					pw.Write(Encoding.UTF8.GetBytes(credential));
 					pw.Flush();
 					var computed_proof = hash.ComputeHash(p.ToArray());
 
@@ -870,13 +870,13 @@ namespace Selnenia.Device.Connection
 		{
 			try
 			{
-				var received = port_.EndSend(ar);
-				if (received == 0)
+				var sent = port_.EndSend(ar);
+				if (sent == 0)
 				{
 					client_disconnected_during_negotiation((NegotiationCompleteHandler)(ar.AsyncState));
 					return;
 				}
-				transfer_pos_ += received;
+				transfer_pos_ += sent;
 
 				if (transfer_pos_ != message_buffer_.Length)
 				{
