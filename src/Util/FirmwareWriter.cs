@@ -140,7 +140,7 @@ namespace Selnenia.Device.Util {
                 throw new DeviceException(result);
             }
 
-            return !(complete_flag == 0);
+            return complete_flag != 0;
         }
     }
 }
