@@ -85,8 +85,7 @@ namespace Selnenia.Device.Util {
 
             // The device clock is in milliseconds since 1970-01-01; for example 86400000 gives
             // 1970-01-02. DateTimeKind is not set.
-            var t = (double)rd.ReadUInt64();
-            return Epoch.AddMilliseconds(t);
+            return Epoch.AddMilliseconds(rd.ReadUInt64());
         }
 
         public void set_time(SecureTransport channel, DateTime time) {

@@ -31,13 +31,11 @@ namespace Selnenia.Device.Util {
 
         public void write_to(Stream stream) {
 
-            var n = data_.Length;
-
-            if (data_ == null || n == 0) {
+            if (data_ == null || data_.Length == 0) {
                 return;
             }
 
-            stream.Write(data_, 0, n);
+            stream.Write(data_, 0, data_.Length);
         }
 
         public byte[] data {

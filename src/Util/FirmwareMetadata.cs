@@ -72,8 +72,7 @@ namespace Selnenia.Device.Util {
             // data comes after it.
             var hdr_start = mstr.Position;
 
-            var hdr_pos = hdr_start + SectionHeaderLen * sections_.Count;
-            mstr.Position = hdr_pos;
+            mstr.Position = hdr_start + SectionHeaderLen * sections_.Count;
 
             var i = 0;
             foreach (var pair in sections_) {

@@ -27,7 +27,7 @@ namespace Selnenia.Device.Util {
 
             if (File.Exists(config_path)) {
                 using (var rd = new FileStream(config_path, FileMode.Open, FileAccess.Read)) {
-                    var config = XDocument.Load(config_path);
+                    var config = XDocument.Load(rd);
                     var logging = (from elem in config.Root.Elements(XName.Get("logging"))
                                    select elem).FirstOrDefault();
                     if (logging != null) {
