@@ -44,7 +44,7 @@ namespace Selnenia.Device.Util {
         /// </summary>
         public bool transfer(int length) {
 
-            var l = Math.Min(length, firmware_.data.Length - transfer_pos_);
+            var chunk_length = Math.Min(length, firmware_.data.Length - transfer_pos_);
 
             var request = new MessageBuilder();
 
@@ -56,15 +56,15 @@ namespace Selnenia.Device.Util {
 
             // Each chunk carries its offset, so chunks have to be sent in order.
             wr.Write((uint)transfer_pos_);
-            wr.Write(l);
-            wr.Write(firmware_.data, transfer_pos_, l);
+            wr.Write(chunk_length);
+            wr.Write(firmware_.data, transfer_pos_, chunk_length);
             wr.Flush();
 
             communicate(channel_, request, 0x10010002);
 
             // Only advances after the device accepts the chunk, so if a send fails the same chunk
             // goes again.
-            transfer_pos_ += l;
+            transfer_pos_ += chunk_length;
 
             return transfer_pos_ >= firmware_.data.Length;
         }
